@@ -67,6 +67,7 @@ namespace DuplicateFinder.Engine
                     if (this.CancellationPending)
                     {
                         Status = "Stopped";
+                        e.Cancel = true;
                         return;
                     }
 
@@ -116,7 +117,11 @@ namespace DuplicateFinder.Engine
 
         protected override void OnRunWorkerCompleted(RunWorkerCompletedEventArgs e)
         {
-            Status = "Complete!";
+            if (!e.Cancelled)
+            {
+                Status = "Complete!";
+            }
+
             base.OnRunWorkerCompleted(e);
         }
 

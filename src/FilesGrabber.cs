@@ -102,6 +102,7 @@ namespace DuplicateFinder.Engine
                 return true;
             }
 
+            var fileInfo = new FileInfo(fileName);
             // Path and extension comparisons see the lowercased name. A filter value with capitals
             // can therefore never match under "Contains" or "Equal".
             fileName = fileName.ToLower();
@@ -109,7 +110,6 @@ namespace DuplicateFinder.Engine
             // property overwrites the earlier result, so the last one decides.
             bool fileSizeOK = true, fileExtOK = true, filePathOK = true, lastModifiedOK = true, lastCreatedOK = true;
             bool hasExtCheck = false, hasPathCheck = false;
-            var fileInfo = new FileInfo(fileName);
 
             if (fileInfo != null)
             {
