@@ -74,6 +74,13 @@ namespace DuplicateFinder.Engine
                     var f = new FileInfo(file);
                     var strCRC = Calculate(file, Method);
 
+                    // A file that could not be read gives the empty key and joins no group.
+                    if (strCRC == string.Empty)
+                    {
+                        FilesCountScanned++;
+                        continue;
+                    }
+
                     if (fileList.ContainsKey(strCRC))
                     {
                         if (Method != CheckMethod.FileSize) // check internal bytes
@@ -136,18 +143,14 @@ namespace DuplicateFinder.Engine
                 // results.
                 fileList = new Dictionary<string, List<string>>();
 
-                // When includeSubDirs is false nothing is started, and the counters simply stay at
-                // zero.
-                if (includeSubDirs)
-                {
-                    files = new List<string>();
-                    grabber = new FilesGrabber();
-                    grabber.RunWorkerCompleted += new RunWorkerCompletedEventHandler(grabber_RunWorkerCompleted);
-                    grabber.Pattern = searchPattern;
-                    grabber.Folders = folders;
-                    grabber.FilterList = filter;
-                    grabber.RunWorkerAsync();
-                }
+                files = new List<string>();
+                grabber = new FilesGrabber();
+                grabber.RunWorkerCompleted += new RunWorkerCompletedEventHandler(grabber_RunWorkerCompleted);
+                grabber.Pattern = searchPattern;
+                grabber.Folders = folders;
+                grabber.FilterList = filter;
+                grabber.IncludeSubDirs = includeSubDirs;
+                grabber.RunWorkerAsync();
             }
             catch
             {

@@ -7,14 +7,15 @@ using DuplicateFinder.Filters;
 namespace DuplicateFinder.Engine
 {
     /// <summary>
-    /// Background worker that walks every folder in Folders recursively. It collects paths that
-    /// match Pattern and pass Allow into Files.
+    /// Background worker that walks every folder in Folders, recursively unless IncludeSubDirs is
+    /// false. It collects paths that match Pattern and pass Allow into Files.
     /// </summary>
     public class FilesGrabber : BackgroundWorker
     {
         public string[] Folders { get; set; }
         public string Pattern { get; set; }
         public List<Filter> FilterList { get; set; }
+        public bool IncludeSubDirs { get; set; }
         /// <summary>
         /// Files is filled on the worker thread. Comparer reads it only from its RunWorkerCompleted
         /// handler.
@@ -24,6 +25,7 @@ namespace DuplicateFinder.Engine
         public FilesGrabber()
         {
             Files = new List<string>();
+            IncludeSubDirs = true;
         }
        
         protected override void OnDoWork(DoWorkEventArgs e)
@@ -56,7 +58,7 @@ namespace DuplicateFinder.Engine
                         // Subdirectories are listed before any files are added. A folder with
                         // denied access is therefore skipped whole, both its files and its
                         // subfolders.
-                        filesDirs = Directory.GetDirectories(filePath);
+                        filesDirs = IncludeSubDirs ? Directory.GetDirectories(filePath) : new string[0];
                     }
                     catch (UnauthorizedAccessException)
                     {
@@ -103,11 +105,10 @@ namespace DuplicateFinder.Engine
             }
 
             var fileInfo = new FileInfo(fileName);
-            // Path and extension comparisons see the lowercased name. A filter value with capitals
-            // can therefore never match under "Contains" or "Equal".
+            // Path and extension comparisons see the lowercased name and filter value.
             fileName = fileName.ToLower();
-            // Every criterion starts accepted. For size and dates a later filter on the same
-            // property overwrites the earlier result, so the last one decides.
+            // Every criterion starts accepted. For size and dates every filter on the same property
+            // must pass.
             bool fileSizeOK = true, fileExtOK = true, filePathOK = true, lastModifiedOK = true, lastCreatedOK = true;
             bool hasExtCheck = false, hasPathCheck = false;
 
@@ -117,15 +118,15 @@ namespace DuplicateFinder.Engine
                 {
                     if (filter.PropertyName == "FileSize")
                     {
-                        fileSizeOK = CheckFileSize(filter, fileInfo);
+                        fileSizeOK &= CheckFileSize(filter, fileInfo);
                     }
                     else if (filter.PropertyName == "FileExtension")
                     {
-                        // Once an extension filter passes, the rest are skipped. While they fail,
-                        // the next one is tried, so the last one tried decides.
+                        // Once a "Contains" or "Equal" filter passes, or a "Does not contain"
+                        // filter fails, the rest are skipped.
                         if (hasExtCheck) continue;                        
                         fileExtOK = CheckFileExtension(filter, fileInfo, fileName);
-                        if (filter.Operator != "Does not contain" || filter.Operator != "Equal")
+                        if (filter.Operator == "Contains" || filter.Operator == "Equal")
                         {
                             hasExtCheck = fileExtOK;
                         }
@@ -137,11 +138,10 @@ namespace DuplicateFinder.Engine
                     }
                     else if (filter.PropertyName == "FilePath")
                     {
-                        // Path filters follow the same rule: skipped after one passes, otherwise
-                        // the last one tried decides.
+                        // Path filters follow the same rule.
                         if (hasPathCheck) continue;
                         filePathOK = CheckFilePath(filter, fileInfo, fileName);
-                        if (filter.Operator != "Does not contain" || filter.Operator != "Equal")
+                        if (filter.Operator == "Contains" || filter.Operator == "Equal")
                         {
                             hasPathCheck = filePathOK;
                         }
@@ -153,11 +153,11 @@ namespace DuplicateFinder.Engine
                     }
                     else if (filter.PropertyName == "LastModified")
                     {
-                        lastModifiedOK = CheckLastModified(filter, fileInfo, fileName);
+                        lastModifiedOK &= CheckLastModified(filter, fileInfo, fileName);
                     }
                     else if (filter.PropertyName == "Created")
                     {
-                        lastCreatedOK = CheckFileCreated(filter, fileInfo, fileName);
+                        lastCreatedOK &= CheckFileCreated(filter, fileInfo, fileName);
                     }
                 }
             }
@@ -211,21 +211,21 @@ namespace DuplicateFinder.Engine
 
             if (f.Operator == "Contains")
             {
-                if (!ext.Contains(f.Value))
+                if (!ext.Contains(f.Value.ToLower()))
                 {
                     return false;
                 }
             }
             else if (f.Operator == "Does not contain")
             {
-                if (ext.Contains(f.Value))
+                if (ext.Contains(f.Value.ToLower()))
                 {
                     return false;
                 }
             }
             else if (f.Operator == "Equal")
             {
-                if (ext != f.Value)
+                if (ext != f.Value.ToLower())
                 {
                     return false;
                 }
@@ -238,22 +238,22 @@ namespace DuplicateFinder.Engine
         {
             if (f.Operator == "Contains")
             {
-                if (!fileName.Contains(f.Value))
+                if (!fileName.Contains(f.Value.ToLower()))
                 {
                     return false;
                 }
             }
             else if (f.Operator == "Does not contain")
             {
-                if (fileName.Contains(f.Value))
+                if (fileName.Contains(f.Value.ToLower()))
                 {
                     return false;
                 }
             }
             else if (f.Operator == "Equal")
             {
-                // "Equal" compares the whole lowercased full path.
-                if (fileName != f.Value)
+                // "Equal" compares the whole lowercased full path with the lowercased value.
+                if (fileName != f.Value.ToLower())
                 {
                     return false;
                 }
