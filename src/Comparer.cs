@@ -71,7 +71,6 @@ namespace DuplicateFinder.Engine
                         return;
                     }
 
-                    var f = new FileInfo(file);
                     var strCRC = Calculate(file, Method);
 
                     // A file that could not be read gives the empty key and joins no group.
@@ -91,7 +90,7 @@ namespace DuplicateFinder.Engine
 
                             // The first file of the group is hashed again, and the file joins the
                             // group only if that hash still equals its own.
-                            var firstS = Calculate(firstItemInList[0].ToString(), Method);
+                            var firstS = Calculate(firstItemInList[0], Method);
 
                             if(strCRC == firstS) // equals
                             {

@@ -90,8 +90,6 @@ namespace DuplicateFinder.Engine
                     {
                         GetFiles(dir, pattern);
                     }
-
-                    filePath = di.FullName;
                 }
             }
             catch { }
