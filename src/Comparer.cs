@@ -71,36 +71,36 @@ namespace DuplicateFinder.Engine
                         return;
                     }
 
-                    var strCRC = Calculate(file, Method);
+                    var key = Calculate(file, Method);
 
                     // A file that could not be read gives the empty key and joins no group.
-                    if (strCRC == string.Empty)
+                    if (key == string.Empty)
                     {
                         FilesCountScanned++;
                         continue;
                     }
 
-                    if (fileList.ContainsKey(strCRC))
+                    if (fileList.ContainsKey(key))
                     {
                         if (Method != CheckMethod.FileSize) // check internal bytes
                         {
                             var firstItemInList = fileList
-                                .FirstOrDefault(x => x.Key.Contains(strCRC))
+                                .FirstOrDefault(x => x.Key.Contains(key))
                                 .Value;
 
                             // The first file of the group is hashed again, and the file joins the
                             // group only if that hash still equals its own.
-                            var firstS = Calculate(firstItemInList[0], Method);
+                            var firstKey = Calculate(firstItemInList[0], Method);
 
-                            if(strCRC == firstS) // equals
+                            if(key == firstKey) // equals
                             {
-                                fileList[strCRC].Add(file);
+                                fileList[key].Add(file);
                                 DuplicatesFound++;
                             }
                         }
                         else // same size no need to check again internal bytes
                         {
-                            fileList[strCRC].Add(file);
+                            fileList[key].Add(file);
                             DuplicatesFound++;
                         }
                     }
@@ -108,7 +108,7 @@ namespace DuplicateFinder.Engine
                     {
                         // A group opens with one entry, so DuplicatesFound counts every file after
                         // the first. Three identical files give 2.
-                        fileList[strCRC] = new List<string> { file };
+                        fileList[key] = new List<string> { file };
                     }
 
                     // Calculate catches its own errors, so a file that could not be read is still
